@@ -1,0 +1,4 @@
+public static class GameState
+{
+	public static GameMode Option = new GameMode();
+}
