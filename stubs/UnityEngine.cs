@@ -57,16 +57,6 @@ namespace UnityEngine
 		{
 			return !(a == b);
 		}
-
-		public override bool Equals(object other)
-		{
-			return ReferenceEquals(this, other);
-		}
-
-		public override int GetHashCode()
-		{
-			return base.GetHashCode();
-		}
 	}
 
 	public class MonoBehaviour : Object
@@ -113,16 +103,6 @@ namespace UnityEngine
 		public static bool operator !=(Vector3 a, Vector3 b)
 		{
 			return !(a == b);
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is Vector3 v && this == v;
-		}
-
-		public override int GetHashCode()
-		{
-			return HashCode.Combine(x, y, z);
 		}
 	}
 }
