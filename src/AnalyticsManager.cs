@@ -826,7 +826,7 @@ public class AnalyticsManager : MonoBehaviour
 		AddGuid(ref message, "GameSessionGuid", m_gameSessionGuid);
 		AddGuid(ref message, "PlayerGuid", m_currentPlayerGuid);
 		AddString(ref message, "MapName", m_mapName);
-		AddGuid(ref message, "PlayerGuid", playerGuid);
+		AddGuid(ref message, "PlayerCharacterGuid", playerGuid);
 		AddString(ref message, "PlayerName", cleanPlayerName);
 		AddDouble(ref message, "PlayerPosX", playerPosition.x);
 		AddDouble(ref message, "PlayerPosY", playerPosition.y);
@@ -890,7 +890,7 @@ public class AnalyticsManager : MonoBehaviour
 		AddGuid(ref message, "GameSessionGuid", m_gameSessionGuid);
 		AddGuid(ref message, "PlayerGuid", m_currentPlayerGuid);
 		AddString(ref message, "MapName", m_mapName);
-		AddGuid(ref message, "PlayerGuid", playerGuid);
+		AddGuid(ref message, "PlayerCharacterGuid", playerGuid);
 		AddString(ref message, "PlayerName", cleanPlayerName);
 		AddDouble(ref message, "PlayerPosX", playerPosition.x);
 		AddDouble(ref message, "PlayerPosY", playerPosition.y);
@@ -1007,6 +1007,7 @@ public class AnalyticsManager : MonoBehaviour
 		AddGuid(ref message, "GameSessionGuid", m_gameSessionGuid);
 		AddGuid(ref message, "PlayerGuid", m_currentPlayerGuid);
 		AddString(ref message, "MapName", m_mapName);
+		AddInt(ref message, "PlayerDead", playerDead ? 1 : 0);
 
 		SendMessageRequest(message);
 	}

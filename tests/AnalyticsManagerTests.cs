@@ -314,11 +314,11 @@ public class AnalyticsManagerTests : IDisposable
 	[Fact]
 	public void DownsAndDeaths()
 	{
-		Guid wolf = Guid.NewGuid();
+		Guid wolf = Guid.NewGuid(), hero = Guid.NewGuid();
 		Vector3 there = new Vector3(4, 5, 6);
-		StartInGame().PlayerUnconscious(m_player, "Hero(Clone)", m_here, wolf, "Wolf(Clone)", there);
+		StartInGame().PlayerUnconscious(hero, "Hero(Clone)", m_here, wolf, "Wolf(Clone)", there);
 		m_manager.PartyMemberUnconscious(wolf, "Aide(Clone)", m_here, wolf, "Wolf", there);
-		m_manager.PlayerDeath(m_player, "Hero", m_here, wolf, "Wolf", there);
+		m_manager.PlayerDeath(hero, "Hero", m_here, wolf, "Wolf", there);
 		m_manager.PartyMemberDeath(wolf, "Aide", m_here, wolf, "Wolf", there);
 		m_manager.KillCreature(wolf, "Wolf(Clone)", there, m_player, "Hero(Clone)", m_here);
 		m_manager.PartyDeath(true);
@@ -331,6 +331,11 @@ public class AnalyticsManagerTests : IDisposable
 		AssertEvent(records[1], 8, "PartyMemberUnconcious");
 		Assert.Equal("Aide", Str(records[1], "PartyMemberName"));
 		AssertEvent(records[2], 9, "PlayerDeath");
+		foreach (JsonElement record in new[] { records[0], records[2] })
+		{
+			Assert.Equal(m_player.ToString(), Str(record, "PlayerGuid"));
+			Assert.Equal(hero.ToString(), Str(record, "PlayerCharacterGuid"));
+		}
 		AssertEvent(records[3], 10, "PartyMemberDeath");
 		Assert.Equal(wolf.ToString(), Str(records[3], "KillerGuid"));
 		AssertEvent(records[4], 11, "KillCreature");
