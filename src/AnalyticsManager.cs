@@ -197,16 +197,13 @@ public class AnalyticsManager : MonoBehaviour
     /// </summary>
     private string GetMacAddress()
     {
-        string macAddresses = string.Empty;
-
         NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
         foreach (NetworkInterface adapter in nics)
         {
             PhysicalAddress address = adapter.GetPhysicalAddress();
             if (address.ToString() != string.Empty)
             {
-                macAddresses = address.ToString();
-                return macAddresses;
+                return address.ToString();
             }
         }
 
